@@ -785,6 +785,7 @@ public class App : MonoBehaviour {
             // goal.
             nextSeq.Join(upToge.DOLocalMoveY(upToge.sizeDelta.y + 10, 0.5f).SetRelative());
             nextSeq.Join(hikari.transform.DOLocalMoveY(lightPositionMaxY, 0.5f));
+            nextSeq.Join(hikari.DOFade(1, 0.5f));
         }
         // A coin is placed on the first successful landing and after every pickup. It slides down
         // from upFloorPositionY.
