@@ -179,8 +179,9 @@ public static class Host
         var app = App.instance;
         var shown = from name in screens
                     let o = Find(name)
-                    where o.activeInHierarchy && Alpha(o) > 0
-                    select Alpha(o) < .995f ? $"{name}({Alpha(o):0.00})" : name;
+                    let alpha = Alpha(o)
+                    where o.activeInHierarchy && alpha > 0
+                    select alpha < .995f ? $"{name}({alpha:0.00})" : name;
         var talk = Engine.objects.Where(o => o.activeInHierarchy && o.name.ToLower() == "fukidashi")
             .Select(o => o.transform.Find("Text").GetComponent<Text>().text.Replace("\n", " ")).Where(t => t.Length > 0);
         var ys = new[] { app.chara }.Concat(app.floors).Concat(new[] { app.coin }).Select(t => t.localPosition.y.ToString("0.00"));
