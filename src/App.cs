@@ -1059,9 +1059,9 @@ public class App : MonoBehaviour {
 
         down = false;
         bool shaked = false;
-        // The shake lasts 1 s with strength 0.4, vibrato 15 and randomness 90, snapped to whole
-        // units.
-        var shake = Camera.main.DOShakePosition(1, 0.4f, 15, 90, true).Play().OnComplete(() => {
+        // The shake lasts 1 s with strength 0.4, vibrato 15 and randomness 90, not snapped: whole
+        // units would round every offset under 0.5 away.
+        var shake = Camera.main.DOShakePosition(1, 0.4f, 15, 90, false).Play().OnComplete(() => {
             shaked = true;
         });
         yield return new WaitUntil(() => { return shaked; });

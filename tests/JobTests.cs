@@ -49,13 +49,13 @@ public class JobTests : IDisposable
     AudioSource Music => app.GetComponents<AudioSource>()[1];
 
     /// <summary>Holds the touch as long as a jump up to y needs, lets go and waits for the landing.</summary>
-    void JumpTo(float y)
+    void JumpTo(float y, float wait = 2.5f)
     {
         var power = Math.Sqrt((y - Y(app.chara)) / 12.5);
         app.OnDownBtnFilter();
         for (int n = (int)Math.Ceiling(power / (1.4 * Host.Step)); n > 1; --n) { Engine.Frame(Host.Step); }
         app.OnUpBtnFilter();
-        Wait(2.5f);
+        Wait(wait);
     }
 
     float NextFloorTop() => app.floors.Select(Y).Where(y => y > Y(app.chara)).Min() + .47f;
@@ -111,7 +111,14 @@ public class JobTests : IDisposable
         PlayerPrefs.SetInt("crntSpriteIndex", 9);
         Title();
         Land();
-        JumpTo(10);
+        JumpTo(10, 0);
+        float shake = 0;
+        for (int n = 0; n < 150; ++n)
+        {
+            Engine.Frame(Host.Step);
+            shake = Math.Max(shake, Math.Abs(Camera.main.transform.localPosition.x));
+        }
+        Assert.True(shake > .05f, "the camera shakes on death");
         Assert.True(app.gameOverView.gameObject.activeSelf);
         Assert.Equal("1", app.gameOverViewScoreLabel.text);
         Assert.Equal(1, PlayerPrefs.GetInt("bestScore"));
