@@ -466,7 +466,7 @@ public class App : MonoBehaviour {
         mainScreen.SetActive(true);
         novelScreen.SetActive(true);
         scoreGroup.GetComponent<CanvasGroup>().alpha = 0;
-        fukidashi.gameObject.SetActive(false);
+        fukidashi.SetActive(false);
         fukidashiText.gameObject.SetActive(true);
         tapText.SetAlpha(0);
 
@@ -612,8 +612,8 @@ public class App : MonoBehaviour {
             // At full charge the sprite is 1/6 wider and 0.4 shorter than its original scale.
             power += Time.deltaTime * 1.4f;
             if (power > 1) { power = 1; }
-            var scaleX = power / (float)(6 / 1f) + originalScaleX;
-            var scaleY = originalScaleY - power / (float)(1 / 1f) * 0.4f;
+            var scaleX = power / 6 + originalScaleX;
+            var scaleY = originalScaleY - power * 0.4f;
             chara.localScale = new Vector3(scaleX, scaleY, chara.localScale.z);
             return down;
         });
@@ -838,7 +838,7 @@ public class App : MonoBehaviour {
 
         yield return Seq(seq);
 
-        upToge.GetComponent<RectTransform>().SetLocalY(originalUpTogeY);
+        upToge.SetLocalY(originalUpTogeY);
         hikari.gameObject.SetActive(false);
         hikari.transform.SetLocalY(10.5f);
 
@@ -849,8 +849,8 @@ public class App : MonoBehaviour {
         // are already in place.
         Setup(crntStage);
 
-        novelScreen.gameObject.SetActive(true);
-        fukidashi.gameObject.SetActive(false);
+        novelScreen.SetActive(true);
+        fukidashi.SetActive(false);
         if (crntStage == 1)
         {
             stage2.gameObject.SetActive(true);
@@ -932,7 +932,7 @@ public class App : MonoBehaviour {
         stage2Chara.GetComponent<Image>().SetNativeSize();
         stage2Chara.localScale = new Vector3(.8f, .8f, .8f);
         var fukidashi = stage2.transform.Find("Fukidashi").gameObject;
-        fukidashi.gameObject.SetActive(false);
+        fukidashi.SetActive(false);
         seq.Append(stage2Chara.GetComponent<Image>().DOFade(1, 1));
         seq.Join(stage2Chara.DOScale(1, 1));
         seq.Join(stage2Chara.DOLocalMoveY(-22, 1).SetRelative(false));
@@ -966,7 +966,7 @@ public class App : MonoBehaviour {
 
         var stage3Fukidashi = stage3.transform.Find("Fukidashi");
         var fukidashi = stage3Fukidashi.gameObject;
-        fukidashi.gameObject.SetActive(false);
+        fukidashi.SetActive(false);
 
         yield return Fukidashi("おうちにかえるためには\n宇宙に出ないと・・・", fukidashi);
         yield return Fukidashi("こっそり宇宙船で\n途中まで乗せてもらおう", fukidashi);
@@ -1233,7 +1233,7 @@ public class App : MonoBehaviour {
         f.transform.Find("Text").GetComponent<Text>().text = text;
         clickMsg = false;
         yield return new WaitUntil(() => { return clickMsg; });
-        f.gameObject.SetActive(false);
+        f.SetActive(false);
         yield return new WaitForSeconds(0.25f);
     }
 
@@ -1281,7 +1281,7 @@ public class App : MonoBehaviour {
         gachaMoji.GetComponent<Image>().SetAlpha(1);
         gachaBakuhatsu.GetComponent<Image>().SetAlpha(1);
         gachaBackBtn.gameObject.SetActive(true);
-        charaSelectBtn.gameObject.SetActive(true);
+        charaSelectBtn.SetActive(true);
 
         gachaScreen.interactable = false;
         gachaScreen.alpha = 0;
@@ -1350,7 +1350,7 @@ public class App : MonoBehaviour {
 
         gachaScreen.interactable = false;
         gachaBackBtn.gameObject.SetActive(false);
-        charaSelectBtn.gameObject.SetActive(false);
+        charaSelectBtn.SetActive(false);
 
         PlaySE(gachaClip);
 
@@ -1461,7 +1461,7 @@ public class App : MonoBehaviour {
         foreach (var obtainedIndex in charaMotteruDic.Keys)
         {
             // Index i sits at row i/2, column i%2. For example, index 5 is row 2, column 1.
-            var rowIndex = Mathf.FloorToInt(obtainedIndex / 2);
+            var rowIndex = obtainedIndex / 2;
             var row = charaSelectContent.GetChild(rowIndex);
             var colIndex = obtainedIndex % 2;
             var col = row.GetChild(colIndex);

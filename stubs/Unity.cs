@@ -76,7 +76,6 @@ namespace UnityEngine
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
 
         public void SetActive(bool value) { activeSelf = value; }
         public Component AddComponent(Type type) => Attach((Component)Activator.CreateInstance(type));
