@@ -85,51 +85,51 @@ public class App : MonoBehaviour {
     /// This array is indexed by crntSpriteIndex, like charaNames and charaSprites. All three must
     /// have the same number of entries in the same order.
     /// </summary>
-    static readonly int[] voices = new int[] {
-        (int)VoiceType.OtokooshoT,
-        (int)VoiceType.OtokooshoR,
-        (int)VoiceType.OtokooshoT,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OtokooshoT,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OtokooshoR,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OnnanokooR,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OnnanokooR,
-        (int)VoiceType.OnnanokooR,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OnnanokooR,
-        (int)VoiceType.OtokooshoR,
-        (int)VoiceType.OnnanokooR,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OnnanokooR,
-        (int)VoiceType.OnnanokooR,
-        (int)VoiceType.OnnanokooR,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OtokooshoT,
-        (int)VoiceType.OtokooshoT,
-        (int)VoiceType.OtokooshoR,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OnnanokooR,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OnnanokooR,
-        (int)VoiceType.OtokooshoT,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OtokooshoT,
-        (int)VoiceType.OnnanokooR,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OtokooshoT,
-        (int)VoiceType.OtokooshoT,
-        (int)VoiceType.OtokooshoR,
-        (int)VoiceType.OnnanokooR,
-        (int)VoiceType.OnnanokooT,
-        (int)VoiceType.OtokooshoT,
-        (int)VoiceType.OtokooshoR,
-        (int)VoiceType.OtokooshoR,
-        (int)VoiceType.OtokooshoR,
+    static readonly VoiceType[] voices = new VoiceType[] {
+        VoiceType.OtokooshoT,
+        VoiceType.OtokooshoR,
+        VoiceType.OtokooshoT,
+        VoiceType.OnnanokooT,
+        VoiceType.OnnanokooT,
+        VoiceType.OtokooshoT,
+        VoiceType.OnnanokooT,
+        VoiceType.OtokooshoR,
+        VoiceType.OnnanokooT,
+        VoiceType.OnnanokooR,
+        VoiceType.OnnanokooT,
+        VoiceType.OnnanokooR,
+        VoiceType.OnnanokooR,
+        VoiceType.OnnanokooT,
+        VoiceType.OnnanokooT,
+        VoiceType.OnnanokooR,
+        VoiceType.OtokooshoR,
+        VoiceType.OnnanokooR,
+        VoiceType.OnnanokooT,
+        VoiceType.OnnanokooR,
+        VoiceType.OnnanokooR,
+        VoiceType.OnnanokooR,
+        VoiceType.OnnanokooT,
+        VoiceType.OtokooshoT,
+        VoiceType.OtokooshoT,
+        VoiceType.OtokooshoR,
+        VoiceType.OnnanokooT,
+        VoiceType.OnnanokooR,
+        VoiceType.OnnanokooT,
+        VoiceType.OnnanokooR,
+        VoiceType.OtokooshoT,
+        VoiceType.OnnanokooT,
+        VoiceType.OtokooshoT,
+        VoiceType.OnnanokooR,
+        VoiceType.OnnanokooT,
+        VoiceType.OtokooshoT,
+        VoiceType.OtokooshoT,
+        VoiceType.OtokooshoR,
+        VoiceType.OnnanokooR,
+        VoiceType.OnnanokooT,
+        VoiceType.OtokooshoT,
+        VoiceType.OtokooshoR,
+        VoiceType.OtokooshoR,
+        VoiceType.OtokooshoR,
     };
 
     /// <summary>
@@ -348,19 +348,19 @@ public class App : MonoBehaviour {
         var crntVoiceType = voices[crntSpriteIndex];
 
         AudioClip voiceClip = null;
-        if (crntVoiceType == (int)VoiceType.OtokooshoT)
+        if (crntVoiceType == VoiceType.OtokooshoT)
         {
             voiceClip = voiceOtoko1;
         }
-        else if (crntVoiceType == (int)VoiceType.OtokooshoR)
+        else if (crntVoiceType == VoiceType.OtokooshoR)
         {
             voiceClip = voiceOtoko2;
         }
-        else if (crntVoiceType == (int)VoiceType.OnnanokooT)
+        else if (crntVoiceType == VoiceType.OnnanokooT)
         {
             voiceClip = voiceKawa1;
         }
-        else if (crntVoiceType == (int)VoiceType.OnnanokooR)
+        else if (crntVoiceType == VoiceType.OnnanokooR)
         {
             voiceClip = voiceKawa2;
         }
