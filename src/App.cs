@@ -640,8 +640,7 @@ public class App : MonoBehaviour {
         // another limit is also crossed.
         yield return new WaitUntil(() =>
         {
-            var a = Time.deltaTime * 25;
-            vy -= a;
+            vy -= Time.deltaTime * 25;
             var y = chara.localPosition.y + vy * Time.deltaTime;
             chara.SetLocalY(y);
 
@@ -964,8 +963,7 @@ public class App : MonoBehaviour {
 
         var seq = DOTween.Sequence();
 
-        var stage3Fukidashi = stage3.transform.Find("Fukidashi");
-        var fukidashi = stage3Fukidashi.gameObject;
+        var fukidashi = stage3.transform.Find("Fukidashi").gameObject;
         fukidashi.SetActive(false);
 
         yield return Fukidashi("おうちにかえるためには\n宇宙に出ないと・・・", fukidashi);
@@ -1206,7 +1204,6 @@ public class App : MonoBehaviour {
     {
         if (!skipEvent)
         {
-            GameObject fukidashi = this.fukidashi;
             yield return Fukidashi("おうちかえりたい", fukidashi);
             yield return Fukidashi("え、君が手伝ってくれるの？", fukidashi);
             yield return Fukidashi("ありがとう！", fukidashi);
@@ -1341,8 +1338,7 @@ public class App : MonoBehaviour {
 
         var random = new System.Random((int)Time.time);
 
-        var index1 = random.Next(0, restIndexList.Count);
-        var index = restIndexList[index1];
+        var index = restIndexList[random.Next(0, restIndexList.Count)];
 
         crntCoin -= price;
         PlayerPrefs.SetInt("crntCoin", crntCoin);
