@@ -1113,29 +1113,29 @@ public class App : MonoBehaviour {
         // キャラを非表示→初期位置に移動させて→表示
         float seconds = 0.25f;
         var spriteRenderer = chara.GetComponent<SpriteRenderer>();
-        var seq2 = DOTween.Sequence();
-        seq2.Join(hikari.transform.DOLocalMoveY(10.5f, seconds));
-        seq2.Join(spriteRenderer.DOFade(0, seconds));
-        seq2.AppendCallback(() =>
+        var charaSeq = DOTween.Sequence();
+        charaSeq.Join(hikari.transform.DOLocalMoveY(10.5f, seconds));
+        charaSeq.Join(spriteRenderer.DOFade(0, seconds));
+        charaSeq.AppendCallback(() =>
         {
             // The character is moved while invisible, between the fade out and fade in.
             chara.SetLocalY(originalFloorPositions[0].y + floorHeight);
         });
-        seq2.Append(spriteRenderer.DOFade(1, seconds));
-        seq2.Append(ChakuchiSeq());
-        seq.Join(seq2);
+        charaSeq.Append(spriteRenderer.DOFade(1, seconds));
+        charaSeq.Append(ChakuchiSeq());
+        seq.Join(charaSeq);
 
         // 足場が出てくる
-        var seq3 = DOTween.Sequence();
+        var floorSeq = DOTween.Sequence();
         for (int i = 0; i < floors.Length; ++i)
         {
-            seq3.Join(floors[i].GetComponent<SpriteRenderer>().DOFade(0, seconds));
+            floorSeq.Join(floors[i].GetComponent<SpriteRenderer>().DOFade(0, seconds));
         }
-        seq3.Join(chara.DOScale(originalCharaScale, seconds));
-        seq3.Join(coin.GetComponent<SpriteRenderer>().DOFade(0, seconds));
+        floorSeq.Join(chara.DOScale(originalCharaScale, seconds));
+        floorSeq.Join(coin.GetComponent<SpriteRenderer>().DOFade(0, seconds));
         // Floors and coin are reset while faded out, so the jump back to the start positions is
         // not seen.
-        seq3.AppendCallback(() =>
+        floorSeq.AppendCallback(() =>
         {
             coin.SetLocalY(upFloorPositionY);
             // 下へ下へと流れてかず、スコアが0の状態のもどす
@@ -1144,30 +1144,30 @@ public class App : MonoBehaviour {
                 floors[i].localPosition = originalFloorPositions[i];
             }
         });
-        seq3.Join(coin.GetComponent<SpriteRenderer>().DOFade(1, seconds));
+        floorSeq.Join(coin.GetComponent<SpriteRenderer>().DOFade(1, seconds));
         for (int i = 0; i < floors.Length; ++i)
         {
-            seq3.Join(floors[i].GetComponent<SpriteRenderer>().DOFade(1, seconds));
+            floorSeq.Join(floors[i].GetComponent<SpriteRenderer>().DOFade(1, seconds));
         }
-        seq.Join(seq3);
+        seq.Join(floorSeq);
 
         adBtn.gameObject.SetActive(ReadyMovie());
 
         // キャラが表示される前にFadeOutする
-        var seq4 = DOTween.Sequence();
-        seq4.AppendInterval(seconds);
-        seq4.Join(tapText.DOFade(1, seconds * 2));
-        seq4.Join(titleLogo.DOFade(1, seconds * 2));
-        seq4.Join(gameOverView.DOFade(0, seconds * 2));
+        var titleSeq = DOTween.Sequence();
+        titleSeq.AppendInterval(seconds);
+        titleSeq.Join(tapText.DOFade(1, seconds * 2));
+        titleSeq.Join(titleLogo.DOFade(1, seconds * 2));
+        titleSeq.Join(gameOverView.DOFade(0, seconds * 2));
         if (goNextStage)
         {
-            seq4.Join(upToge.DOLocalMoveY(-(upToge.sizeDelta.y + 10), seconds * 2).SetRelative());
+            titleSeq.Join(upToge.DOLocalMoveY(-(upToge.sizeDelta.y + 10), seconds * 2).SetRelative());
         }
-        seq4.Join(rankingBtn.DOLocalMoveX(140, seconds * 2).SetRelative());
-        seq4.Join(gatchaBtn.DOLocalMoveX(140, seconds * 2).SetRelative());
-        seq4.Join(audioBtn.DOLocalMoveX(-140, seconds * 2).SetRelative());
-        seq4.Join(adBtn.DOLocalMoveX(-140, seconds * 2).SetRelative());
-        seq.Join(seq4);
+        titleSeq.Join(rankingBtn.DOLocalMoveX(140, seconds * 2).SetRelative());
+        titleSeq.Join(gatchaBtn.DOLocalMoveX(140, seconds * 2).SetRelative());
+        titleSeq.Join(audioBtn.DOLocalMoveX(-140, seconds * 2).SetRelative());
+        titleSeq.Join(adBtn.DOLocalMoveX(-140, seconds * 2).SetRelative());
+        seq.Join(titleSeq);
 
         // Game state is cleared only after every fade ends, so a tap during the transition still
         // sees the old flags.
@@ -1362,7 +1362,7 @@ public class App : MonoBehaviour {
         PlayerPrefs.SetInt("motteru" + index, 1);
 
         var seq = DOTween.Sequence();
-        var machineColor = gachaMachine.GetComponent<Image>();
+        var machineImage = gachaMachine.GetComponent<Image>();
 
         seq.Append(gachaMachine.DOPunchScale(new Vector3(0.1f, 0.1f, 0), 2, 10, 1));
         // The BGM fades out for the draw and fades back to 1 when the screen closes.
@@ -1373,7 +1373,7 @@ public class App : MonoBehaviour {
             PlaySE(machineDousaClip);
         });
         seq.Append(gachaMachine.DOPunchScale(new Vector3(0.3f, 0.3f, 0), 3, 30, 1));
-        seq.Join(machineColor.DOColor(Color.red, 3));
+        seq.Join(machineImage.DOColor(Color.red, 3));
         seq.AppendInterval(0.1f);
         seq.AppendCallback(() =>
         {
@@ -1381,7 +1381,7 @@ public class App : MonoBehaviour {
             PlaySE(bakuhatuClip);
         });
         seq.Append(gachaMachine.DOScale(new Vector3(1.4f, 1.4f, 1), 0.4f));
-        seq.Join(machineColor.DOFade(0, 0.4f));
+        seq.Join(machineImage.DOFade(0, 0.4f));
         seq.Join(gachaBakuhatsu.GetComponent<Image>().DOFade(0, 0.7f));
 
         // The drawn character becomes the current one immediately, before the animation ends.
@@ -1408,14 +1408,14 @@ public class App : MonoBehaviour {
         else
         {
             seq.AppendCallback(()=> {
-                var seq2 = DOTween.Sequence();
-                seq2.Append(gachaScreen.DOFade(0, 1));
-                seq2.Join(audioSources[1].DOFade(1, 1));
-                seq2.AppendCallback(() =>
+                var closeSeq = DOTween.Sequence();
+                closeSeq.Append(gachaScreen.DOFade(0, 1));
+                closeSeq.Join(audioSources[1].DOFade(1, 1));
+                closeSeq.AppendCallback(() =>
                 {
                     gachaScreen.gameObject.SetActive(false);
                 });
-                seq2.Play();
+                closeSeq.Play();
                 // se is false because the closing fade already gives feedback. Retry returns the
                 // game-over view to the title.
                 OnClickRetry(false);
